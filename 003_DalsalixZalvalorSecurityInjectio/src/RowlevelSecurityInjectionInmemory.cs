@@ -1,6 +1,6 @@
 using Dalsalix.Zalvalor.EntityCache.Contracts;
+using Dalsalix.Zalvalor.Norvatec.Models.Domain;
 using Dalsalix.Zalvalor.Infrastructure.Repository.Contracts;
-using Dalsalix.Zalvalor.Security.Injection.Model;
 using Dalsalix.Zalvalor.Security.Injection.RowlevelSecurity;
 
 namespace Dalsalix.Zalvalor.Security.Injection.Inmemory

@@ -12,7 +12,6 @@ using Dalsalix.Zalvalor.EntityCache.Contracts;
 using Dalsalix.Zalvalor.GraphQL.TagValidator;
 using Dalsalix.Zalvalor.Infrastructure;
 using Dalsalix.Zalvalor.Infrastructure.Repository;
-using Dalsalix.Zalvalor.Infrastructure.Repository.Authorization.Roles.Permissions;
 using Dalsalix.Zalvalor.Logger.Contract;
 using Dalsalix.Zalvalor.Norvatec.AssemblyServices;
 using Serilog;

@@ -13,7 +13,6 @@ using Dalsalix.Zalvalor.Norvatec.Commands;
 using Dalsalix.Zalvalor.Norvatec.Models.Domain;
 using Dalsalix.Zalvalor.Norvatec.RedisCacheStorage;
 using Dalsalix.Zalvalor.Security.Impersonation.Contracts;
-using Dalsalix.Zalvalor.Security.Injection.Model;
 using Dalsalix.Zalvalor.Security.Models;
 using Dalsalix.Zalvalor.Validator.Contract;
 
@@ -88,7 +87,7 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
                                 // The command's ModelType picks the Entity cache or the
                                 // permission-settings cache. The column-permission cache below is
                                 // booted in both cases.
-                                if (command.ModelType == ModelTypeEnum.Entity)
+                                if (command.ModelType == ModelTypeEnum.ReadModel)
                                 {
                                     await EntityCacheBootingService.Boot<UserReadableData>("EntityName");
                                 }

@@ -9,7 +9,6 @@ using Dalsalix.Zalvalor.Bus.Contracts.Command;
 using Dalsalix.Zalvalor.Bus.ServiceBus.Command;
 using Dalsalix.Zalvalor.GraphQL.Entity;
 using Dalsalix.Zalvalor.Infrastructure.Repository;
-using Dalsalix.Zalvalor.Infrastructure.Repository.Extensions;
 using Dalsalix.Zalvalor.Norvatec.AssemblyServices;
 using Dalsalix.Zalvalor.Norvatec.Common;
 using Dalsalix.Zalvalor.Security.Claims;

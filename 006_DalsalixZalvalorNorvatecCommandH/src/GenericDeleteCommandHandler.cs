@@ -8,7 +8,6 @@ using Dalsalix.Zalvalor.Bus.Contracts.Command;
 using Dalsalix.Zalvalor.Bus.ServiceBus.Command;
 using Dalsalix.Zalvalor.Events;
 using Dalsalix.Zalvalor.Infrastructure.Repository;
-using Dalsalix.Zalvalor.Infrastructure.Repository.Extensions;
 using Dalsalix.Zalvalor.Norvatec.Commands;
 using Dalsalix.Zalvalor.Norvatec.Common;
 using Dalsalix.Zalvalor.Security.Claims;

@@ -6,7 +6,6 @@ using Dalsalix.Zalvalor.GraphQL.Entity;
 using Dalsalix.Zalvalor.Infrastructure.Repository;
 using Dalsalix.Zalvalor.Bus.Contracts;
 using Dalsalix.Zalvalor.Events;
-using Dalsalix.Zalvalor.Infrastructure.Repository.Extensions;
 using Dalsalix.Zalvalor.Security.Claims;
 using Dalsalix.Zalvalor.Security.Models;
 using Dalsalix.Zalvalor.Validator.Contract;

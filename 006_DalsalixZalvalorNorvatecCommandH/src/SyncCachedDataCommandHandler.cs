@@ -5,13 +5,11 @@ using Dalsalix.Zalvalor.EntityCache.Boot;
 using Dalsalix.Zalvalor.GraphQL.Entity;
 using Dalsalix.Zalvalor.Infrastructure.Repository;
 using Dalsalix.Zalvalor.Infrastructure.Repository.Contracts;
-using Dalsalix.Zalvalor.Infrastructure.Repository.Extensions;
 using Dalsalix.Zalvalor.Logger.Contract;
 using Dalsalix.Zalvalor.Norvatec.Commands;
 using Dalsalix.Zalvalor.Norvatec.Models.Domain;
 using Dalsalix.Zalvalor.Norvatec.RedisCacheStorage;
 using Dalsalix.Zalvalor.Security.Impersonation.Contracts;
-using Dalsalix.Zalvalor.Security.Injection.Model;
 using Dalsalix.Zalvalor.Security.Models;
 using Dalsalix.Zalvalor.Validator.Contract;
 using System;
@@ -66,13 +64,13 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
                             // context never leaks into the next iteration.
                             using (ImpersonateHelper.ImpersonateBy(new AuthData(tenantId, tempUserId)))
                             {
-                                if (command.ModelType == ModelTypeEnum.ApplicationModel)
+                                if (command.ModelType == ModelTypeEnum.ReadModel)
                                     await EntityCacheBootingService.Sync<UserReadableData>();
                                 else
                                     await EntityCacheBootingService.Sync<EntityDefaultPermissionSettings>();
                                 // Column permissions are reloaded for every tenant whatever the
                                 // model type, and only after the model-specific sync has finished.
-                                await RedisCacheStorage.Sync<EntityColumnPermisssion>();
+                                await RedisCacheStorage.Sync<EntityColumnPermisssion>("EntityName");
                                 Log.Info($"Sync (Caching) done for {tenant}");
                             }
                         }

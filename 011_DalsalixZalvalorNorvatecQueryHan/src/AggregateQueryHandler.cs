@@ -10,7 +10,6 @@ using Dalsalix.Zalvalor.Bus.ServiceBus.Query;
 using Dalsalix.Zalvalor.Norvatec.Common;
 using Dalsalix.Zalvalor.Norvatec.RedisCacheStorage;
 using Dalsalix.Zalvalor.Infrastructure.Repository;
-using Dalsalix.Zalvalor.Infrastructure.Repository.Extensions;
 using Dalsalix.Zalvalor.Norvatec.Queries;
 using Dalsalix.Zalvalor.Validator.Contract;
 

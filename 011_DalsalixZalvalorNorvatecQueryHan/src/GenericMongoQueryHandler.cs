@@ -13,7 +13,6 @@ using Dalsalix.Zalvalor.Norvatec.Models.Domain;
 using Dalsalix.Zalvalor.Norvatec.Queries;
 using Dalsalix.Zalvalor.Norvatec.RedisCacheStorage;
 using Dalsalix.Zalvalor.Infrastructure.Repository;
-using Dalsalix.Zalvalor.Infrastructure.Repository.Extensions;
 using Dalsalix.Zalvalor.Security.Claims;
 using Dalsalix.Zalvalor.Validator.Contract;
 

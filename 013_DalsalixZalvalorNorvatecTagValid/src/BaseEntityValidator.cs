@@ -30,7 +30,7 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
             _validationRepository = validationRepository;
             _tagBasedValidationEngine = tagBasedValidationEngine;
 
-            RuleFor(u => u.Tags).SetCollectionValidator(TagValidator);
+            RuleForEach(u => u.Tags).SetValidator(TagValidator);
         }
 
         /// <summary>

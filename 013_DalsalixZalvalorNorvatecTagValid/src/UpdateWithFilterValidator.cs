@@ -27,7 +27,7 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
             _tagBasedValidationEngine = tagBasedValidationEngine;
 
             RuleFor(u => u.Language).Cascade(CascadeMode.StopOnFirstFailure).NotNull().NotEmpty().WithMessage("Language field should not be empty");
-            RuleFor(u => u.Tags).SetCollectionValidator(TagValidator);
+            RuleForEach(u => u.Tags).SetValidator(TagValidator);
             RuleFor(u => u.ItemId).Must(HavePreviledgeToUpdate).WithMessage("Current user does not have permission to update the entity");
         }
 
