@@ -21,7 +21,7 @@ namespace Dalsalix.Zalvalor.Norvatec.AssemblyServices
         private const string ConnectionEntityNameSpace = "Dalsalix.Zalvalor.GraphQL.Entity";
         private readonly object _assemblyLock = new object();
         private readonly Dictionary<string, Assembly> _cachedAssemblies = new Dictionary<string, Assembly>();
-        private List<string> _sortedNameSpaces;
+        private static List<string> _sortedNameSpaces;
 
         /// <summary>
         /// <see cref="ILog"/> is contained as a constructor injection and injected via IoC. All the categories of log contained in <see cref="ILog"/> is available for use. 

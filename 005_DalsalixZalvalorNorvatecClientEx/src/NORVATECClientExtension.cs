@@ -6,6 +6,7 @@ using System.Reflection;
 using Dalsalix.Zalvalor.Bus.Contracts;
 using Dalsalix.Zalvalor.Bus.ServiceBus.Bus;
 using Dalsalix.Zalvalor.Bus.ServiceBusHost.RabbitMq;
+using Dalsalix.Zalvalor.CacheStore.Redis;
 using Dalsalix.Zalvalor.EntityCache;
 using Dalsalix.Zalvalor.EntityCache.Boot;
 using Dalsalix.Zalvalor.EntityCache.Contracts;
@@ -32,6 +33,7 @@ using Dalsalix.Zalvalor.Security.Impersonation.Contracts;
 using Dalsalix.Zalvalor.Security.Injection.Contract;
 using Dalsalix.Zalvalor.Security.Injection.DefaultValue;
 using Dalsalix.Zalvalor.Security.Injection.Inmemory;
+using Dalsalix.Zalvalor.Security.Injection.RowlevelSecurity;
 using Dalsalix.Zalvalor.Security.TokenGenerator;
 using System.Linq;
 using Dalsalix.Zalvalor.Validator.Contract;
@@ -47,7 +49,7 @@ namespace Dalsalix.Zalvalor.Norvatec.Client.Extension
     {   
         /// <summary>
         /// Entry point for SimpleInjector hosts. It must run before the container is verified or
-        /// locked, because it registers services and also resolves one while doing so.
+        /// locked, because it registers services.
         /// </summary>
         public static void AddPlatformDataService(this Container container)
         {   
@@ -62,11 +64,11 @@ namespace Dalsalix.Zalvalor.Norvatec.Client.Extension
             container.Register<ILog>(() => (LogProvider.GetLogger("GraphQl_WriterWebService")), Lifestyle.Singleton);
 
             container.Register<IAssemblyLoaderService, AssemblyLoaderService>(Lifestyle.Singleton);
-            // Resolves a service before registration is complete. The loader must run now, because
-            // RegisterAssemblies at the end reads AssemblyStore.CachedAssemblies, which only fills
-            // once the configured folder has been loaded. Move this call after that method and no
-            // tag validators get registered.
-            LoadAssemblies(container.GetInstance<IAssemblyLoaderService>());
+            // Loads through a loader of its own, because SimpleInjector locks the container at its
+            // first resolve. The loader must run now, because RegisterAssemblies at the end reads
+            // AssemblyStore.CachedAssemblies, which only fills once the configured folder has been
+            // loaded. Move this call after that method and no tag validators get registered.
+            LoadAssemblies(new AssemblyLoaderService(LogProvider.GetLogger("GraphQl_WriterWebService")));
 
             container.Register<IImpersonateHelper, ImpersonateHelper>(Lifestyle.Scoped);
             container.Register<ISecurityDataProvider, SecurityDataProviderFromAuthInfo>(Lifestyle.Scoped);
@@ -101,6 +103,15 @@ namespace Dalsalix.Zalvalor.Norvatec.Client.Extension
             container.Register<IRepository, Repository>();
             container.Register<IDefaultValueInjection, DefaultValueInjection>();
             container.Register<IRowLevelSecurityInjection, RowlevelSecurityInjectionInmemory>();
+            container.Register<IZalvalorConfigProvider, FileBasedZalvalorConfigProvider>(Lifestyle.Singleton);
+            container.Register<Infrastructure.Repository.Contracts.IDbConnectionSettingsProvider, DbConnectionSettingsProvider>();
+            container.Register<Infrastructure.Repository.Contracts.IRepository, MongoRepository>();
+            container.Register<ClassicMongoRepository>();
+            container.Register<RedisStore>(Lifestyle.Singleton);
+            container.Register<RoleInterpretor>();
+            container.Register<TagValidator>();
+            container.Register<ICommandProcessor<BootCachedDataCommand>, BootCachedDataCommandHandler>();
+            container.Register<ICommandProcessor<SyncCachedDataCommand>, SyncCachedDataCommandHandler>();
 
             container.Register<IEntityMetaDataProvider, NorvatecEntityMetaDataProvider>(Lifestyle.Singleton);
 
@@ -220,6 +231,15 @@ namespace Dalsalix.Zalvalor.Norvatec.Client.Extension
             container.AddTransient<IRepository, Repository>();
             container.AddTransient<IDefaultValueInjection, DefaultValueInjection>();
             container.AddTransient<IRowLevelSecurityInjection, RowlevelSecurityInjectionInmemory>();
+            container.AddSingleton<IZalvalorConfigProvider, FileBasedZalvalorConfigProvider>();
+            container.AddTransient<Infrastructure.Repository.Contracts.IDbConnectionSettingsProvider, DbConnectionSettingsProvider>();
+            container.AddTransient<Infrastructure.Repository.Contracts.IRepository, MongoRepository>();
+            container.AddTransient<ClassicMongoRepository>();
+            container.AddSingleton<RedisStore>();
+            container.AddTransient<RoleInterpretor>();
+            container.AddTransient<TagValidator>();
+            container.AddTransient<ICommandProcessor<BootCachedDataCommand>, BootCachedDataCommandHandler>();
+            container.AddTransient<ICommandProcessor<SyncCachedDataCommand>, SyncCachedDataCommandHandler>();
 
             // A single metadata provider is shared across all requests for the lifetime of the
             // provider.

@@ -73,7 +73,7 @@ namespace Dalsalix.Zalvalor.Infrastructure.Repository
         }
     }
 
-    public class MongoRepository : IRepository
+    public class MongoRepository : Contracts.IRepository
     {
         private static readonly ConcurrentDictionary<string, MongoClient> Clients = new ConcurrentDictionary<string, MongoClient>();
         private readonly IDbConnectionSettingsProvider _dbConnectionSettingsProvider;
