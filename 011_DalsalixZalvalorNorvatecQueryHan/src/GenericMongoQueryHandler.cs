@@ -93,7 +93,7 @@ namespace Dalsalix.Zalvalor.Norvatec.QueryHandlers
             var permittedFields = entityPermission.Attributes
                 .Where(a => a.Permissions != null && a.Permissions.Any(p => roles.Contains(p)))
                 .ToList();
-            return query.ProjectedFields.Where(f => permittedFields.Any(p => p.ColumnName == f)).ToList();
+            return (query.ProjectedFields ?? new List<string>()).Where(f => permittedFields.Any(p => p.ColumnName == f)).ToList();
         }
 
         private string BuildProjection(GenericMongoQuery query)

@@ -139,9 +139,7 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
                             & builder.Eq("ChildEntityID", childEntityId)
                             & builder.Eq("ChildEntityName", childEntityName)
                             & builder.In("Tags", tag);
-            // Reads the "Connections" collection. HasAChild, GetParent, HasAParent and GetChildren
-            // read "Connection", so the two groups look at different collections.
-            var count = this.DataContext.GetCollection("Connections").Count(filter);
+            var count = this.DataContext.GetCollection("Connection").Count(filter);
             return count > 0;
         }
 
@@ -153,7 +151,7 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
             filter = filter & builder.Eq("ParentEntityName", parentEntityName)
                             & builder.Eq("ChildEntityID", childEntityId)
                             & builder.Eq("ChildEntityName", childEntityName);
-            var count = this.DataContext.GetCollection("Connections").Count(filter);
+            var count = this.DataContext.GetCollection("Connection").Count(filter);
             return count > 0;
         }
 
