@@ -201,7 +201,8 @@ namespace Dalsalix.Zalvalor.Security.Injection.RowlevelSecurity
     }
 
     /// <summary>
-    /// Gives a new record the permission lists of its entity's default permission settings.
+    /// Gives a record each permission list of its entity's default permission settings that it
+    /// does not carry already.
     /// </summary>
     public class RowlevelSecurityInjection : Contract.IRowLevelSecurityInjection
     {
@@ -227,14 +228,14 @@ namespace Dalsalix.Zalvalor.Security.Injection.RowlevelSecurity
             {
                 return;
             }
-            entity.IdsAllowedToRead = settings.IdsAllowedToRead;
-            entity.IdsAllowedToWrite = settings.IdsAllowedToWrite;
-            entity.IdsAllowedToUpdate = settings.IdsAllowedToUpdate;
-            entity.IdsAllowedToDelete = settings.IdsAllowedToDelete;
-            entity.RolesAllowedToRead = settings.RolesAllowedToRead;
-            entity.RolesAllowedToWrite = settings.RolesAllowedToWrite;
-            entity.RolesAllowedToUpdate = settings.RolesAllowedToUpdate;
-            entity.RolesAllowedToDelete = settings.RolesAllowedToDelete;
+            entity.IdsAllowedToRead ??= settings.IdsAllowedToRead;
+            entity.IdsAllowedToWrite ??= settings.IdsAllowedToWrite;
+            entity.IdsAllowedToUpdate ??= settings.IdsAllowedToUpdate;
+            entity.IdsAllowedToDelete ??= settings.IdsAllowedToDelete;
+            entity.RolesAllowedToRead ??= settings.RolesAllowedToRead;
+            entity.RolesAllowedToWrite ??= settings.RolesAllowedToWrite;
+            entity.RolesAllowedToUpdate ??= settings.RolesAllowedToUpdate;
+            entity.RolesAllowedToDelete ??= settings.RolesAllowedToDelete;
         }
     }
 }
