@@ -121,7 +121,7 @@ namespace MongoStandIn
         public static BsonDocument Project(BsonDocument document, BsonDocument projection)
         {
             if (projection.ElementCount == 0) return document;
-            var inclusion = projection.Any(p => p.Name != "_id" && Truthy(p.Value));
+            var inclusion = projection.Any(p => Truthy(p.Value));
             if (!inclusion)
             {
                 var kept = document.DeepClone().AsBsonDocument;
