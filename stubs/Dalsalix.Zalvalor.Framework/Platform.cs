@@ -81,11 +81,11 @@ namespace Dalsalix.Zalvalor.Infrastructure.DependencyMapper
     /// </summary>
     public abstract class DependencyMapping
     {
-        public List<(Type Service, Type Implementation, ObjectLifeStyle LifeStyle, int Order)> Mappings { get; } = new List<(Type, Type, ObjectLifeStyle, int)>();
+        private readonly List<(Type Service, Type Implementation, ObjectLifeStyle LifeStyle, int Order)> _mappings = new List<(Type, Type, ObjectLifeStyle, int)>();
 
         protected void Add<TService, TImplementation>(ObjectLifeStyle lifeStyle, int order) where TImplementation : TService
         {
-            Mappings.Add((typeof(TService), typeof(TImplementation), lifeStyle, order));
+            _mappings.Add((typeof(TService), typeof(TImplementation), lifeStyle, order));
         }
     }
 }
