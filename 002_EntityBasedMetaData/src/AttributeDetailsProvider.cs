@@ -44,9 +44,8 @@ namespace EntityBasedMetaData
             else if (propertyType.FullName.Contains("System.Collection"))
             {
                 attrTypeDetails.IsCollection = true;
-                // Only the first generic argument is used. A non-generic type whose full name
-                // contains "System.Collection" makes First throw.
-                var argument = propertyType.GetGenericArguments().First();
+                // Only the first generic argument is used. A non-generic collection holds objects.
+                var argument = propertyType.GetGenericArguments().FirstOrDefault() ?? typeof(object);
 
                 attrTypeDetails.ElementTypeName = argument.Name;
                 attrTypeDetails.ElementType = argument;

@@ -104,13 +104,12 @@ namespace Dalsalix.Zalvalor.Norvatec.AssemblyServices
 
         /// <summary>
         /// Walks namespaces longest first, so for a type under both "A.B" and "A.B.C" the deeper
-        /// folder "A.B.C" wins. The match is a plain substring test, not a prefix test, so a
-        /// namespace appearing anywhere in the name counts.
+        /// folder "A.B.C" wins. A namespace counts only as the prefix of the type's full name.
         /// </summary>
         private string GetNameSpaceNameByType(string typeFullName)
         {
             foreach (var nameSpaceName in _sortedNameSpaces)
-                if (typeFullName.Contains(nameSpaceName))
+                if (typeFullName.StartsWith(nameSpaceName + "."))
                     return nameSpaceName;
 
             throw new Exception("Type doesnt exist on loaded assembly");

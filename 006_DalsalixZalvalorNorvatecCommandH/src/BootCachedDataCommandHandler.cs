@@ -55,8 +55,8 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
         }
 
         /// <summary>
-        /// Always reports Success = true, even when loading tenants or booting a tenant failed.
-        /// Failures show up only in the log.
+        /// Reports Success = true even when booting a tenant failed, which shows up only in the
+        /// log; a failure to load the tenants reports Success = false.
         /// </summary>
         public override async Task<CommandResponse> Handle(BootCachedDataCommand command)
         {
@@ -106,19 +106,19 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
                             Log.Warn($"{command.ModelType} Boot (Caching) Failed for invalid tenantId {tenantId}");
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        // Any exception from booting one tenant is logged with the same message as
-                        // an unparseable id. The loop then moves on to the next tenant.
-                        Log.Warn($"{command.ModelType} Boot (Caching) Failed for invalid tenantId {tenantId}");
+                        // Any exception from booting one tenant is logged with its message. The
+                        // loop then moves on to the next tenant.
+                        Log.Warn($"{command.ModelType} Boot (Caching) Failed for tenantId {tenantId}: {ex.Message}");
                     }
                 }
             }
             catch (Exception ex)
             {
-                // Reached only when listing tenants fails. The handler still logs completion and
-                // returns success.
+                // Reached only when listing tenants fails, and then nothing was booted.
                 Log.FatalException("Failed to boot cached data", ex);
+                return new CommandResponse { Success = false };
             }
 
             Log.Info($"Boot done for all tenants..");

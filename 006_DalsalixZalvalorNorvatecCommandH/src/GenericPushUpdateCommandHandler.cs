@@ -135,7 +135,7 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
         private Dictionary<string, object> BuildUpdatableAttributes(AuthData authData, GenericPushUpdateCommand command)
         {
             // Audit fields are always set. If EntityData also sends LastUpdateDate or
-            // LastUpdatedBy, Dictionary.Add throws.
+            // LastUpdatedBy, the audit values stay.
             var updatableAttributes = new Dictionary<string, object>
             {
                 {"LastUpdateDate", DateTime.UtcNow},
@@ -145,12 +145,13 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
 
             foreach (var propertyInfo in command.EntityData)
             {
-                // Keys are matched case-sensitively against property names; a key with no matching
-                // property is written as null.
-                var prop = RequestedNorvatecEntityType.GetProperty(propertyInfo.Key);
+                // Keys are matched against property names ignoring case, as ToObject does, and the
+                // value is written under the property's name; a key with no matching property is
+                // written as null.
+                var prop = RequestedNorvatecEntityType.GetProperty(propertyInfo.Key, BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance);
                 var reqVal = prop?.GetValue(RequestedNorvatecObject);
 
-                updatableAttributes.Add(propertyInfo.Key, reqVal);
+                updatableAttributes.TryAdd(prop?.Name ?? propertyInfo.Key, reqVal);
             }
 
             return updatableAttributes;
@@ -160,9 +161,8 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
         {
             var updatedAttributes = BuildUpdatableAttributes(authData, command);
 
-            // The true argument allows duplicate element names, because each attribute adds its
-            // own "$set" or "$addToSet" element, not one merged operator document.
-            var update = new BsonDocument(true);
+            // Each attribute joins the one "$set" or "$addToSet" operator document.
+            var update = new BsonDocument();
 
             foreach(var attr in updatedAttributes)
             {
@@ -175,9 +175,9 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
                     isArray = attrType.IsArray;
                     
 
-                // Values whose types are outside System namespaces are treated as nested objects
-                // and stored as whole sub-documents through a JSON round trip.
-                if (attributeNamespace != null && !attributeNamespace.ToLower().StartsWith("system"))
+                // Values whose types are outside System namespaces, enums aside, are treated as
+                // nested objects and stored as whole sub-documents through a JSON round trip.
+                if (attributeNamespace != null && !attributeNamespace.ToLower().StartsWith("system") && !(attr.Value is Enum))
                 {
                     var objBody = BsonSerializer.Deserialize<BsonDocument>(JsonConvert.SerializeObject(attr.Value));
 
@@ -204,9 +204,9 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
 
                 // Only non-array values and Tags go to $set; everything else is added to a set.
                 if (!isArray || attr.Key == "Tags")
-                    update.Add("$set", body);
+                    update["$set"] = update.GetValue("$set", new BsonDocument()).AsBsonDocument.AddRange(body);
                 else
-                    update.Add("$addToSet", body);
+                    update["$addToSet"] = update.GetValue("$addToSet", new BsonDocument()).AsBsonDocument.AddRange(body);
             }
 
             

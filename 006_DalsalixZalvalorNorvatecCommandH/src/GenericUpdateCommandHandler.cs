@@ -133,8 +133,8 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
 
         private Dictionary<string, object> BuildUpdatableAttributes(AuthData authData, GenericUpdateCommand command)
         {
-            // Audit fields are always written. If the same keys also appear in EntityData, Add
-            // throws a duplicate-key exception.
+            // Audit fields are always written. If the same keys also appear in EntityData, the
+            // audit values stay.
             var updatableAttributes = new Dictionary<string, object>
             {
                 {"LastUpdateDate", DateTime.UtcNow},
@@ -144,12 +144,12 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
 
             foreach (var propertyInfo in command.EntityData)
             {
-                // The property lookup is case-sensitive; if no property matches, the stored value
-                // becomes null.
-                var prop = RequestedNorvatecEntityType.GetProperty(propertyInfo.Key);
+                // The property lookup ignores case, as ToObject does, and the value is written
+                // under the property's name; if no property matches, the stored value becomes null.
+                var prop = RequestedNorvatecEntityType.GetProperty(propertyInfo.Key, BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance);
                 var reqVal = prop?.GetValue(RequestedNorvatecObject);
 
-                updatableAttributes.Add(propertyInfo.Key, reqVal);
+                updatableAttributes.TryAdd(prop?.Name ?? propertyInfo.Key, reqVal);
             }
 
             return updatableAttributes;
@@ -159,18 +159,17 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
         {
             var updatedAttributes = BuildUpdatableAttributes(authData, command);
 
-            // Duplicate names are allowed, so each attribute adds a separate "$set" element to the
-            // update.
-            var update = new BsonDocument(true);
+            // Every attribute goes into one "$set" operator document.
+            var update = new BsonDocument("$set", new BsonDocument());
 
             foreach(var attr in updatedAttributes)
             {
                 var attributeNamespace = attr.Value?.GetType()?.Namespace;
                 BsonDocument body = new BsonDocument();
 
-                // Types outside System namespaces are serialized to JSON and stored as embedded
-                // documents.
-                if (attributeNamespace != null && !attributeNamespace.ToLower().StartsWith("system"))
+                // Types outside System namespaces, enums aside, are serialized to JSON and stored
+                // as embedded documents.
+                if (attributeNamespace != null && !attributeNamespace.ToLower().StartsWith("system") && !(attr.Value is Enum))
                 {
                     var objBody = BsonSerializer.Deserialize<BsonDocument>(JsonConvert.SerializeObject(attr.Value));
                     body = new BsonDocument(attr.Key, objBody);
@@ -189,7 +188,7 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
                 }
 
                 // Everything, lists included, replaces the stored value, unlike the push variant.
-                update.Add("$set", body);
+                update["$set"].AsBsonDocument.AddRange(body);
             }
 
             

@@ -79,24 +79,24 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
                             Log.Warn($"{command.ModelType} Sync (Caching) Failed for invalid tenantId {tenant}");
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        // Any exception for one tenant is logged and swallowed so the loop moves
-                        // on to the rest; the message reuses the invalid-tenant wording even when
-                        // the id parsed fine.
-                        Log.Warn($"{command.ModelType} Sync (Caching) Failed for invalid tenantId {tenant}");
+                        // Any exception for one tenant is logged with its message and swallowed so
+                        // the loop moves on to the rest.
+                        Log.Warn($"{command.ModelType} Sync (Caching) Failed for tenantId {tenant}: {ex.Message}");
                     }
                 }
             }
             catch (Exception ex)
             {
-                // Only a failure outside the per-tenant loop, such as loading tenants, lands here.
+                // Only a failure outside the per-tenant loop, such as loading tenants, lands here,
+                // and then nothing was synced.
                 Log.FatalException("Failed to Sync cached data", ex);
+                return new CommandResponse() { Success = false };
             }
 
             Log.Info("Sync done for all tenants..");
-            // Success is always reported, even after per-tenant or fatal failures; only the log
-            // shows them.
+            // Success is reported even after per-tenant failures; only the log shows them.
             return new CommandResponse() { Success = true };
         }
     }

@@ -31,6 +31,8 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
             _tagBasedValidationEngine = tagBasedValidationEngine;
 
             RuleForEach(u => u.Tags).SetValidator(TagValidator);
+            RuleSet("Insert", MakeRuleforInsert);
+            RuleSet("Update", MakeRuleforUpdate);
         }
 
         /// <summary>
@@ -41,18 +43,9 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
         {
             _entityName = entityName;
 
-            // Rules are added with RuleFor on each call, so a second call on the same instance
-            // registers the insert or update rules again on top of the earlier ones.
-            if (forInsert)
-            {
-                MakeRuleforInsert();
-            }
-            else
-            {
-                MakeRuleforUpdate();
-            }
-
-            var errorresult = Validate(entity);
+            // The insert and update rules stand in rule sets made once in the constructor; each
+            // call runs the set it asks for beside the tag rules, which belong to no set.
+            var errorresult = this.Validate(entity, options => options.IncludeRuleSets(forInsert ? "Insert" : "Update").IncludeRulesNotInRuleSet());
             if (!errorresult.IsValid)
             {
                 return errorresult;

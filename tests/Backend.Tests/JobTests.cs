@@ -28,6 +28,17 @@ namespace Backend.Tests
     {
         private static GenericDeleteCommand Delete(string filter) => new GenericDeleteCommand { TypeName = "Book", TypeFullName = BookType, Filter = filter };
 
+        // Edition's column permissions name its columns in camel case, as a client sends them.
+        private static JObject EditionData(string format) => JObject.Parse("{\"format\":\"" + format + "\",\"tags\":[\"Fiction\"],\"lastUpdatedBy\":\"someone\"}");
+
+        private static void AssertEdition(int format)
+        {
+            var edition = Collection("Editions").Find(new BsonDocument()).Single();
+            Assert.Equal(format, edition["Format"]);
+            Assert.Equal(User, edition["LastUpdatedBy"]);
+            Assert.False(edition.Contains("format"));
+        }
+
         [Fact]
         public async Task Register_both_containers_serve_the_client_and_carry_a_command()
         {
@@ -81,6 +92,11 @@ namespace Backend.Tests
             Assert.Equal(new BsonArray { "Ola Nord" }, Book("book-2")["Authors"]);
             Assert.Equal("Renamed", Book("book-1")["Title"]);
             Assert.Equal("Private Notes", Book("book-3")["Title"]);
+            using (Act("editor"))
+            {
+                Assert.True((await Client.GenericUpdate(new GenericUpdateCommand { TypeName = "Edition", TypeFullName = "Library.Entities.Edition", Filter = "{}", EntityData = EditionData("Audio") })).Success);
+            }
+            AssertEdition(1);
         }
 
         [Fact]
@@ -97,6 +113,11 @@ namespace Backend.Tests
             }
             Assert.Equal(new BsonArray { "Ann Berg", "Jon Dahl", "Siv Ek" }, Book("book-2")["Authors"]);
             Assert.Equal(new BsonArray { "Fiction" }, Book("book-2")["Tags"]);
+            using (Act("editor"))
+            {
+                Assert.True((await Client.GenericPushUpdate(new GenericPushUpdateCommand { TypeName = "Edition", TypeFullName = "Library.Entities.Edition", Filter = "{}", EntityData = EditionData("Audio") })).Success);
+            }
+            AssertEdition(1);
         }
 
         [Fact]

@@ -100,8 +100,10 @@ namespace Backend.Tests
                 Assert.Equal(new[] { "Item Id already exists" }, await InsertErrors(NewBook("book-1", "Fiction")));
                 var book = NewBook("book-5", "Fiction");
                 book.Language = "";
-                var result = Get<IBaseEntityValidator>().IsSatisfiedby(book, "Book", true);
+                var validator = Get<IBaseEntityValidator>();
+                var result = validator.IsSatisfiedby(book, "Book", true);
                 Assert.Equal(new[] { "Language field should not be empty" }, result.Errors.Select(e => e.ErrorMessage));
+                Assert.True(validator.IsSatisfiedby(NewBook("book-1", "Fiction"), "Book", false).IsValid);
             }
             Assert.Null(Book("book-5"));
         }
@@ -159,6 +161,8 @@ namespace Backend.Tests
             Assert.True(AttributeDetailsProvider.Get(typeof(Dictionary<string, string>)).NotSupportedType);
             Assert.True(AttributeDetailsProvider.Get(typeof(DayOfWeek)).NotSupportedType);
             Assert.True(AttributeDetailsProvider.Get(typeof(object)).NotSupportedType);
+            var untyped = AttributeDetailsProvider.Get(typeof(System.Collections.ArrayList));
+            Assert.True(untyped.IsCollection && untyped.NotSupportedType);
             Assert.False(AttributeDetailsProvider.Get(typeof(Restaurant)).NotSupportedType);
         }
 
