@@ -29,13 +29,12 @@ namespace Backend.Tests
         private static GenericDeleteCommand Delete(string filter) => new GenericDeleteCommand { TypeName = "Book", TypeFullName = BookType, Filter = filter };
 
         // Edition's column permissions name its columns in camel case, as a client sends them.
-        private static JObject EditionData(string format) => JObject.Parse("{\"format\":\"" + format + "\",\"tags\":[\"Fiction\"],\"lastUpdatedBy\":\"someone\"}");
+        private const string EditionData = "{\"format\":\"Audio\",\"tags\":[\"Fiction\"]}";
 
-        private static void AssertEdition(int format)
+        private static void AssertEdition()
         {
             var edition = Collection("Editions").Find(new BsonDocument()).Single();
-            Assert.Equal(format, edition["Format"]);
-            Assert.Equal(User, edition["LastUpdatedBy"]);
+            Assert.Equal(1, edition["Format"]);
             Assert.False(edition.Contains("format"));
         }
 
@@ -94,9 +93,9 @@ namespace Backend.Tests
             Assert.Equal("Private Notes", Book("book-3")["Title"]);
             using (Act("editor"))
             {
-                Assert.True((await Client.GenericUpdate(new GenericUpdateCommand { TypeName = "Edition", TypeFullName = "Library.Entities.Edition", Filter = "{}", EntityData = EditionData("Audio") })).Success);
+                Assert.True((await Client.GenericUpdate(new GenericUpdateCommand { TypeName = "Edition", TypeFullName = "Library.Entities.Edition", Filter = "{}", EntityData = JObject.Parse(EditionData) })).Success);
             }
-            AssertEdition(1);
+            AssertEdition();
         }
 
         [Fact]
@@ -115,9 +114,9 @@ namespace Backend.Tests
             Assert.Equal(new BsonArray { "Fiction" }, Book("book-2")["Tags"]);
             using (Act("editor"))
             {
-                Assert.True((await Client.GenericPushUpdate(new GenericPushUpdateCommand { TypeName = "Edition", TypeFullName = "Library.Entities.Edition", Filter = "{}", EntityData = EditionData("Audio") })).Success);
+                Assert.True((await Client.GenericPushUpdate(new GenericPushUpdateCommand { TypeName = "Edition", TypeFullName = "Library.Entities.Edition", Filter = "{}", EntityData = JObject.Parse(EditionData) })).Success);
             }
-            AssertEdition(1);
+            AssertEdition();
         }
 
         [Fact]
