@@ -61,7 +61,7 @@ namespace Dalsalix.Zalvalor.Norvatec.Client.Extension
         {
             // The logger is built once from a fixed name and shared, so every consumer logs under
             // that same name.
-            container.Register<ILog>(() => (LogProvider.GetLogger("GraphQl_WriterWebService")), Lifestyle.Singleton);
+            container.Register<ILog>(() => LogProvider.GetLogger("GraphQl_WriterWebService"), Lifestyle.Singleton);
 
             container.Register<IAssemblyLoaderService, AssemblyLoaderService>(Lifestyle.Singleton);
             // Loads through a loader of its own, because SimpleInjector locks the container at its
@@ -157,7 +157,7 @@ namespace Dalsalix.Zalvalor.Norvatec.Client.Extension
             // empty.
             var tagValidators = AssemblyStore.CachedAssemblies.Where(x => x.Key.Contains("TagValidator") && (!x.Key.Contains("Dalsalix.Zalvalor.GraphQL.TagValidator"))).Select(x => x.Value).ToList();
             var asignableTypeForValidators = typeof(ITagSpecificValidator<>);
-            Type tagValidatorInterface = typeof(ITagSpecificValidator); ;
+            Type tagValidatorInterface = typeof(ITagSpecificValidator);
             // SimpleInjector scans the assemblies for implementations of the open generic
             // interface and builds one collection per closed type.
             container.Collection.Register(asignableTypeForValidators, tagValidators);

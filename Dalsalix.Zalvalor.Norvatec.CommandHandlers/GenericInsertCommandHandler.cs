@@ -66,7 +66,7 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
                 return Task.FromResult(rowLevelSecurityValidatorModel);
             }
 
-            return Task.FromResult((BaseEntityValidator.IsSatisfiedby(command.EntityData, command.TypeName, true)).ToZalvalorValidationResult());
+            return Task.FromResult(BaseEntityValidator.IsSatisfiedby(command.EntityData, command.TypeName, true).ToZalvalorValidationResult());
         }
 
         public override async Task<CommandResponse> Handle(GenericInsertCommand command)

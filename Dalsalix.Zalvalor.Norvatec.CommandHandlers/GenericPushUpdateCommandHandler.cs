@@ -14,7 +14,6 @@ using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -128,7 +127,7 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
 
             // EntityData is converted to the concrete entity type, so values are typed by its
             // properties and not by raw JSON.
-            RequestedNorvatecObject = (EntityBase)((JToken)(command.EntityData)).ToObject(RequestedNorvatecEntityType);   
+            RequestedNorvatecObject = (EntityBase)command.EntityData.ToObject(RequestedNorvatecEntityType);   
         }
 
 

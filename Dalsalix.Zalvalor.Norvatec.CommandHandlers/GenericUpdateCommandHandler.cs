@@ -14,7 +14,6 @@ using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -127,7 +126,7 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
 
             // EntityData is bound to the concrete type resolved from TypeFullName, so values later
             // come back typed.
-            RequestedNorvatecObject = (EntityBase)((JToken)(command.EntityData)).ToObject(RequestedNorvatecEntityType);   
+            RequestedNorvatecObject = (EntityBase)command.EntityData.ToObject(RequestedNorvatecEntityType);   
         }
 
 

@@ -18,7 +18,7 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
         {            
             // A snapshot is taken so the loop does not enumerate the live token list while nested
             // calls change children.
-            foreach (var item in jArr.Cast<JToken>().ToList())
+            foreach (var item in jArr.ToList())
             {
                 if (item is JObject) Capitalize((JObject)item);                    
                 else if (item is JArray) Capitalize((JArray)item);
@@ -38,17 +38,17 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
                 if (prop.Value is JObject)
                 {
                     Capitalize((JObject)prop.Value);
-                    jObj.Add(key, (JObject)prop.Value);
+                    jObj.Add(key, prop.Value);
                 }
                 else if (prop.Value is JArray)
                 {
                     Capitalize((JArray)prop.Value);
                     
-                    jObj.Add(key, (JArray)prop.Value);
+                    jObj.Add(key, prop.Value);
                 }
                 else
                 {
-                    jObj.Add(key, (JToken)prop.Value);
+                    jObj.Add(key, prop.Value);
                 }
             }
         }

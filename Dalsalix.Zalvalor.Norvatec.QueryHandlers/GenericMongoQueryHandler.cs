@@ -57,7 +57,7 @@ namespace Dalsalix.Zalvalor.Norvatec.QueryHandlers
 
             if (query.ReturnCount)
             {
-                response.TotalCount = int.Parse(collection.CountDocuments(filter).ToString());
+                response.TotalCount = Convert.ToInt32(collection.CountDocuments(filter));
             }
 
             query.ProjectedFields = InjectColumnLevelSecurity(query, allRoles);

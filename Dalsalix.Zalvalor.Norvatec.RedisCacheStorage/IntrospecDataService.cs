@@ -144,7 +144,7 @@ namespace Dalsalix.Zalvalor.Norvatec.RedisCacheStorage
         /// </summary>
         public IntrospectionQueryResult FilterIntroSpecQueryData<T>(IntrospectionQueryResult data, ref List<IntrospectionQueryResultDataSchematypesField> CachedSchemaResultQueryFields)
         {
-            if ((typeof(T)).FullName.Contains("NorvatecGraphQlMutationSchema"))
+            if (typeof(T).FullName.Contains("NorvatecGraphQlMutationSchema"))
                 return data;
             return FilterForReaderService(data, ref CachedSchemaResultQueryFields);
         }

@@ -64,7 +64,7 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
 
         private void MakeRuleforUpdate()
         {
-            RuleFor(u => u.ItemId).Cascade(CascadeMode.StopOnFirstFailure).Must(ValidateItemIdForUpdate).WithMessage("Item doesn't exist or you don't have enough permission"); ;
+            RuleFor(u => u.ItemId).Cascade(CascadeMode.StopOnFirstFailure).Must(ValidateItemIdForUpdate).WithMessage("Item doesn't exist or you don't have enough permission");
         }
 
         /// <summary>

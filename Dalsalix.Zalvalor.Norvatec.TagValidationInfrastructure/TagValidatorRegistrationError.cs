@@ -9,8 +9,7 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
         public string ErrorMessage { get; set; }
         public override ValidationResult IsSatisfiedby(EntityBase entity)
         {
-            var Error = new ValidationFailure("TagRegistertion", ErrorMessage);
-            return new ValidationResult(new[] { Error });
+            return new ValidationResult(new[] { new ValidationFailure("TagRegistertion", ErrorMessage) });
         }
 
     }

@@ -42,7 +42,7 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
         /// Results are not merged: the first failing entity's result is returned on its own, base
         /// rules first and then tag rules.
         /// </summary>
-        public new ValidationResult IsSatisfiedby(IEnumerable<EntityBase> entities)
+        public ValidationResult IsSatisfiedby(IEnumerable<EntityBase> entities)
         {
             foreach (var entity in entities)
             {

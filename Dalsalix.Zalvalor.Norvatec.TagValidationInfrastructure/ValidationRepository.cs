@@ -217,8 +217,7 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
 
             foreach (var child in childern)
             {
-                var c = (EntityBase)BsonSerializer.Deserialize(child, type);
-                yield return c;
+                yield return (EntityBase)BsonSerializer.Deserialize(child, type);
             }
         }
 

@@ -89,7 +89,6 @@ namespace Validators.Queries
             }
 
             List<string> permissions = entityPermission.Permissions.ToList();
-            var authData = SecurityDataProvider.GetAuthData();
             return permissions.Any(p => claims.Contains(p));
         }
 
