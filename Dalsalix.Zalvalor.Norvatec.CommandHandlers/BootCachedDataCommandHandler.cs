@@ -64,13 +64,13 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
             {
                 // Distinct guards against the same tenant id appearing on more than one Tenant
                 // record, so each tenant is booted once per run.
-                List<string>  tenantCache = ClassicMongoRepository.GetItems<Tenant>().Select(p => p.TenantId).Distinct().ToList();
+                List<string> tenantIds = ClassicMongoRepository.GetItems<Tenant>().Select(p => p.TenantId).Distinct().ToList();
 
                 // One random user id is shared by all tenants in this run. Booting needs only a
                 // tenant context, not a real user.
                 Guid tempUserId = Guid.NewGuid();
 
-                foreach (string tenantId in tenantCache)
+                foreach (string tenantId in tenantIds)
                 {
                     try
                     {

@@ -138,7 +138,7 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
         /// </summary>
         private void DoArchive(Commands.ChangeSecurityPermissionCommand command, FilterDefinition<BsonDocument> filter)
         {
-            Type returnValueType = AssemblyLoaderService.GetType(this.EntitySecurityPermissionsArchiveTypeName);
+            Type archiveType = AssemblyLoaderService.GetType(this.EntitySecurityPermissionsArchiveTypeName);
 
             var documents = MongoRepository.GetCollection<BsonDocument>(command.EntityName)
                 .Find(filter).ToList();
@@ -175,7 +175,7 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
                 // known only by name at runtime. Property names must match the archive type's
                 // properties to be copied.
                 EntityBase entitySecurityPermissionArchive = (EntityBase)JsonConvert.DeserializeObject(
-                JsonConvert.SerializeObject(archiveDocument), returnValueType);
+                JsonConvert.SerializeObject(archiveDocument), archiveType);
 
                 // Defaults and row-level security fields are injected before saving, the same way
                 // as for a normal insert.

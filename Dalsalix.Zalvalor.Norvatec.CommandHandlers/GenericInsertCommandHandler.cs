@@ -59,11 +59,11 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
 
             // The row-level security check for inserting into this entity type runs first. If it
             // fails, base entity validation is skipped.
-            ZalvalorValidationResult rowLevelSecurityValidatorModel = RowLevelSecurityValidator.PerformValidation(new RowLevelSecurityValidatorModel() { EntityName = command.TypeName, CommandType = Validators.Security.CommandType.Insert });
+            ZalvalorValidationResult rowLevelSecurityResult = RowLevelSecurityValidator.PerformValidation(new RowLevelSecurityValidatorModel() { EntityName = command.TypeName, CommandType = Validators.Security.CommandType.Insert });
 
-            if (!rowLevelSecurityValidatorModel.IsValid)
+            if (!rowLevelSecurityResult.IsValid)
             {
-                return Task.FromResult(rowLevelSecurityValidatorModel);
+                return Task.FromResult(rowLevelSecurityResult);
             }
 
             return Task.FromResult(BaseEntityValidator.IsSatisfiedby(command.EntityData, command.TypeName, true).ToZalvalorValidationResult());

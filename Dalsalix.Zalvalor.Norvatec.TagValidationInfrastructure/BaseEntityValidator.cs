@@ -17,15 +17,15 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
     {
         public readonly List<string> TagsValidationErrors;
         private readonly IValidationRepository _validationRepository;
-        private readonly ISecurityContextProvider _siteToken;
+        private readonly ISecurityContextProvider _securityContextProvider;
         private readonly ITagBasedValidationEngine _tagBasedValidationEngine;
         public TagValidator TagValidator { get; set; }
         private string _entityName = string.Empty;
 
-        public BaseEntityValidator(TagValidator tagValidator, IValidationRepository validationRepository, ITagBasedValidationEngine tagBasedValidationEngine, ISecurityContextProvider siteToken)
+        public BaseEntityValidator(TagValidator tagValidator, IValidationRepository validationRepository, ITagBasedValidationEngine tagBasedValidationEngine, ISecurityContextProvider securityContextProvider)
         {
             TagValidator = tagValidator;
-            _siteToken = siteToken;
+            _securityContextProvider = securityContextProvider;
             TagsValidationErrors = new List<string>();
             _validationRepository = validationRepository;
             _tagBasedValidationEngine = tagBasedValidationEngine;
@@ -79,7 +79,7 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
                 return true;
             }
 
-            var currentUser = _siteToken.GetSecurityContext();
+            var currentUser = _securityContextProvider.GetSecurityContext();
             // Roles are deduplicated before being sent to the repository query.
             return _validationRepository.EntityExistsWithUpdatePermission(_entityName, entity.ItemId, currentUser.UserId, currentUser.Roles.Distinct().ToArray());
         }

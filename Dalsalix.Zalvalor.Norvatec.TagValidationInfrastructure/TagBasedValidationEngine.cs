@@ -14,12 +14,12 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
     /// </summary>
     public class TagBasedValidationEngine : ITagBasedValidationEngine
     {
-        private readonly ISecurityContextProvider _securityContext;
+        private readonly ISecurityContextProvider _securityContextProvider;
         private readonly ITagBasedValidatorProvider _tagBasedValidatorProvider;
 
-        public TagBasedValidationEngine(ISecurityContextProvider securityContext, ITagBasedValidatorProvider tagBasedValidatorProvider)
+        public TagBasedValidationEngine(ISecurityContextProvider securityContextProvider, ITagBasedValidatorProvider tagBasedValidatorProvider)
         {
-            _securityContext = securityContext;
+            _securityContextProvider = securityContextProvider;
             _tagBasedValidatorProvider = tagBasedValidatorProvider;
         }
 
@@ -37,7 +37,7 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
 
             // An empty entity name is passed, so the registry matches validators by tenant and tag
             // only, not by entity.
-            var validators = _tagBasedValidatorProvider.GetValidators(_securityContext.GetSecurityContext().TenantId, string.Empty, entity.Tags);
+            var validators = _tagBasedValidatorProvider.GetValidators(_securityContextProvider.GetSecurityContext().TenantId, string.Empty, entity.Tags);
             ValidationResult errors = new ValidationResult();
 
             foreach (var validator in validators)

@@ -33,9 +33,9 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
         /// </summary>
         private bool NotContainRedundantSpace(string tag)
         {
-            var spaceTagCounter = tag.Count(x => x.Equals(' '));
-            var spaceTagCounter2 = tag.Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries).Count();
-            return spaceTagCounter + 1 == spaceTagCounter2;
+            var spaceCount = tag.Count(x => x.Equals(' '));
+            var partCount = tag.Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries).Count();
+            return spaceCount + 1 == partCount;
         }
 
         /// <summary>

@@ -15,14 +15,14 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
     public class UpdateWithFilterValidator: AbstractValidator<EntityBase>
     {
         private readonly IValidationRepository _validationRepository;
-        private readonly SecurityContext _siteToken;
+        private readonly SecurityContext _securityContext;
         private readonly ITagBasedValidationEngine _tagBasedValidationEngine;
         private TagValidator TagValidator { get; set; }
 
-        public UpdateWithFilterValidator(SecurityContext siteToken, IValidationRepository validationRepository, ITagBasedValidationEngine tagBasedValidationEngine, TagValidator tagValidator)
+        public UpdateWithFilterValidator(SecurityContext securityContext, IValidationRepository validationRepository, ITagBasedValidationEngine tagBasedValidationEngine, TagValidator tagValidator)
         {
             TagValidator = tagValidator;
-            _siteToken = siteToken;
+            _securityContext = securityContext;
             _validationRepository = validationRepository;
             _tagBasedValidationEngine = tagBasedValidationEngine;
 
@@ -35,7 +35,7 @@ namespace Dalsalix.Zalvalor.Norvatec.TagValidationInfrastructure
         {
             // The entity name comes from the runtime type name, not from a value supplied by the
             // caller.
-            return _validationRepository.EntityExistsWithUpdatePermission(entity.GetType().Name, entity.ItemId, _siteToken.UserId, _siteToken.Roles.ToArray());
+            return _validationRepository.EntityExistsWithUpdatePermission(entity.GetType().Name, entity.ItemId, _securityContext.UserId, _securityContext.Roles.ToArray());
         }
 
         /// <summary>
