@@ -121,7 +121,7 @@ namespace Dalsalix.Zalvalor.Norvatec.CommandHandlers
                 return new CommandResponse { Success = false };
             }
 
-            Log.Info($"Boot done for all tenants..");
+            Log.Info("Boot done for all tenants..");
 
             return new CommandResponse
             {
